@@ -192,3 +192,8 @@ public sealed class BatchFirmwareMerger
 
     public byte[] GetBytes() { ValidateMerge(); return (byte[])_combined.Clone(); }
 }
+
+/// <summary>
+/// One solution that lost contested bytes: how many, and up to 8 sample lines.
+/// </summary>
+public sealed record BatchPriorityResolution(string Label, int LostBytes, string SampleLines);
