@@ -12,7 +12,8 @@ namespace DPF_EGR_IMMO
 {
     public partial class OnlinePatchManager : Window
     {
-        private const string ServerUrl =
+        private static readonly string ServerUrl =
+    Environment.GetEnvironmentVariable("OBVELIA_SERVER_URL") ??
     "https://api.obvelia.example";
 
         /// <summary>
