@@ -16,13 +16,13 @@ public sealed class UpdateClientTests : IDisposable
     public void Dispose() => Directory.Delete(_directory, true);
 
     /// <summary>Answers as the update server would, and records each request's path and body.</summary>
-    private sealed class Server(UpdateClientTests test, Func<HttpRequestMessage, HttpResponseMessage> answer)
+    private sealed class Server(UpdateClientTests test, Func<HttpResponseMessage> answer)
         : HttpMessageHandler
     {
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             test._requests.Add(request.RequestUri!.AbsolutePath + " " + await request.Content!.ReadAsStringAsync(cancellationToken));
-            return answer(request);
+            return answer();
         }
     }
 
@@ -32,17 +32,17 @@ public sealed class UpdateClientTests : IDisposable
         public void Report(ZalnorioUpdateProgress value) => Reports.Add(value);
     }
 
-    private static ZalnorioUpdateOffer Offer(string version = "2.0.0", string fileName = "setup.exe") => new()
+    private static ZalnorioUpdateOffer Offer(string fileName = "setup.exe") => new()
     {
         UpdateAvailable = true,
-        Version = version,
+        Version = "2.0.0",
         FileName = fileName,
         Sha256 = Convert.ToHexString(SHA256.HashData(Setup)).ToLowerInvariant(),
         SizeBytes = Setup.Length
     };
 
     private ZalnorioUpdateClient Client(HttpStatusCode status, object? body = null) =>
-        new(new HttpClient(new Server(this, _ => new HttpResponseMessage(status)
+        new(new HttpClient(new Server(this, () => new HttpResponseMessage(status)
         {
             Content = body is byte[] bytes ? new ByteArrayContent(bytes) : new StringContent(JsonSerializer.Serialize(body))
         }))
