@@ -86,7 +86,7 @@ public sealed class BatchFirmwareMerger
         if (result is null || result.Length != _original.Length)
             throw new InvalidDataException($"{label}: dimensione diversa dall'originale.");
         // Owners are stored as bytes with 0 reserved for no owner, so 255 solutions is the limit.
-        if (_labels.Count >= 255) throw new InvalidOperationException("Troppe soluzioni.");
+        if (_labels.Count >= byte.MaxValue) throw new InvalidOperationException("Troppe soluzioni.");
         // DPF and FAP count as the same solution, so only one of them may be added.
         if (_labels.Contains(label, StringComparer.OrdinalIgnoreCase) ||
             (IsDpf(label) && _labels.Any(IsDpf)))

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -164,11 +165,11 @@ public sealed class ZalnorioUpdateClient
         var response = await _http.SendAsync(message, completion, cancellationToken);
         try
         {
-            if ((int)response.StatusCode is 401 or 403)
+            if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             {
                 throw new ZalnorioUpdateLicenseException();
             }
-            if (download && (int)response.StatusCode == 409)
+            if (download && response.StatusCode == HttpStatusCode.Conflict)
             {
                 throw new ZalnorioUpdateChangedException();
             }
