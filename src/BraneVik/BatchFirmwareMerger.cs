@@ -141,7 +141,7 @@ public sealed class BatchFirmwareMerger
     private void ValidateMerge()
     {
         if (_validated) return;
-        int unresolved = 0;
+        int resolved = 0;
         var counts = _changedPerSolution.ToArray();
         var deviated = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var samples = new Dictionary<string, StringBuilder>(StringComparer.OrdinalIgnoreCase);
@@ -172,9 +172,9 @@ public sealed class BatchFirmwareMerger
                     sample.AppendLine($"0x{offset:X8}: {loser}={claim.Value:X2}; prevale {winner}={expected:X2}");
             }
             // This counts offsets, not claims: an offset where two solutions lose counts once.
-            if (deviatedByte) unresolved++;
+            if (deviatedByte) resolved++;
         }
-        PriorityResolvedBytes = unresolved;
+        PriorityResolvedBytes = resolved;
         PriorityResolutions = deviated.OrderBy(x => x.Key, StringComparer.OrdinalIgnoreCase)
             .Select(x => new BatchPriorityResolution(x.Key, x.Value, samples[x.Key].ToString()))
             .ToList().AsReadOnly();
