@@ -90,9 +90,9 @@ internal static class Edc17c69OilRecords
             int oilEnd = oilStart + OilFieldSize;
             int crcStart = offset + CrcOffset;
             int recordEnd = offset + RecordSize;
-            if (!result.Slice(oilStart, oilEnd - oilStart).SequenceEqual(ReferenceOilField)) return false;
-            if (!original.Slice(protectedStart, oilStart - protectedStart).SequenceEqual(result.Slice(protectedStart, oilStart - protectedStart))) return false;
-            if (!original.Slice(oilEnd, crcStart - oilEnd).SequenceEqual(result.Slice(oilEnd, crcStart - oilEnd))) return false;
+            if (!result[oilStart..oilEnd].SequenceEqual(ReferenceOilField)) return false;
+            if (!original[protectedStart..oilStart].SequenceEqual(result[protectedStart..oilStart])) return false;
+            if (!original[oilEnd..crcStart].SequenceEqual(result[oilEnd..crcStart])) return false;
             // Only the oil field and CRC can differ here, so this is at most 9 per record. It is
             // fewer when bytes already held their final value.
             for (int i = offset; i < recordEnd; i++) if (original[i] != result[i]) changed++;
