@@ -25,7 +25,7 @@ app.MapPost("/api/patchmanager/create-folder", async (HttpRequest request) =>
 {
     string? folder = Resolve((await request.ReadFormAsync())["folder"]);
     if (folder is null || folder == root) return Error(400, "Percorso non valido.");
-    if (Directory.Exists(folder) || File.Exists(folder)) return Error(409, "Nome già in uso.");
+    if (Path.Exists(folder)) return Error(409, "Nome già in uso.");
     Directory.CreateDirectory(folder);
     return Results.Ok();
 });
@@ -40,7 +40,7 @@ app.MapPost("/api/patchmanager/rename-file", async (HttpRequest request) =>
     string? newPath = Resolve(Path.Combine(folder, form["newName"].ToString().Trim()));
     // The new name must stay a plain name in the same folder.
     if (newPath is null || Path.GetDirectoryName(newPath) != folder) return Error(400, "Nome non valido.");
-    if (File.Exists(newPath) || Directory.Exists(newPath)) return Error(409, "Nome già in uso.");
+    if (Path.Exists(newPath)) return Error(409, "Nome già in uso.");
     File.Move(oldPath, newPath);
     return Results.Ok();
 });
